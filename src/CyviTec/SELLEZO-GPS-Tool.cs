@@ -15,7 +15,7 @@ internal sealed class PhoneWifiDevice {
 	private const string HostName = "System.Devices.Dnssd.HostName";
 	private const string IpAddress = "System.Devices.IpAddress";
 	private const string PortNumber = "System.Devices.Dnssd.PortNumber";
-	private const string Query = "System.Devices.AepService.ProtocolId:=\"{4526e8c1-8aac-4153-9b16-55e86ada0e54}\" AND System.Devices.Dnssd.Domain:=\"local\" AND System.Devices.Dnssd.ServiceName:=\"_smcphonegps._tcp\"";
+	private const string Query = "System.Devices.AepService.ProtocolId:=\"{4526e8c1-8aac-4153-9b16-55e86ada0e54}\" AND System.Devices.Dnssd.Domain:=\"local\" AND System.Devices.Dnssd.ServiceName:=\"" + PhoneGps.ServiceName + "\"";
 	internal string Name { get; }
 	internal string Address { get; }
 	private PhoneWifiDevice(string name, string address) { Name = name; Address = address; }
@@ -54,7 +54,7 @@ internal sealed class PhoneWifiDevice {
 	private static PhoneWifiDevice Parse(DeviceInformation item) {
 		object port;
 		// Only a port of 50111 passes; a record with no port property is still accepted.
-		if (item.Properties.TryGetValue(PortNumber, out port) && port != null && !string.Equals(port.ToString(), 50111.ToString(), StringComparison.Ordinal)) return null;
+		if (item.Properties.TryGetValue(PortNumber, out port) && port != null && !string.Equals(port.ToString(), PhoneGps.WifiPort.ToString(), StringComparison.Ordinal)) return null;
 		var instance = Value(item, Instance) as string ?? item.Name;
 		if (string.IsNullOrWhiteSpace(instance) || !instance.StartsWith("SELLEZO-iPhone-", StringComparison.OrdinalIgnoreCase)) return null;
 		var addresses = Value(item, IpAddress) as IEnumerable<string>;
@@ -103,7 +103,7 @@ internal sealed class PhoneWifiTransport : IDisposable {
 						using (var attemptTimeout = CancellationTokenSource.CreateLinkedTokenSource(token)) {
 							attemptTimeout.CancelAfter(TimeSpan.FromSeconds(5));
 							using (attemptTimeout.Token.Register(client.Close))
-								await client.ConnectAsync(host, 50111).ConfigureAwait(false);
+								await client.ConnectAsync(host, PhoneGps.WifiPort).ConfigureAwait(false);
 						}
 						NetworkStream stream = client.GetStream();
 						var buffer = new byte[1024];

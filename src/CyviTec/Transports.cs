@@ -337,8 +337,8 @@ internal sealed class NmeaFramer
         // Size counts from the start character to the last checksum digit. For "$A*41", the XOR of
         // the single byte 'A' is 0x41, which equals the stated 41.
         if (size < 5 || size > MaxSentence || partial[size - 3] != (byte)'*') return false;
-        int expected = Hex(partial[size - 2]), actual = Hex(partial[size - 1]);
-        if (expected < 0 || actual < 0) return false;
+        int high = Hex(partial[size - 2]), low = Hex(partial[size - 1]);
+        if (high < 0 || low < 0) return false;
         int check = 0;
         for (int i = 1; i < size - 3; i++)
         {
@@ -346,7 +346,7 @@ internal sealed class NmeaFramer
             if (value < 32 || value > 126 || value == (byte)'*') return false;
             check ^= value;
         }
-        return check == ((expected << 4) | actual);
+        return check == ((high << 4) | low);
     }
 
     private static int Hex(byte value)

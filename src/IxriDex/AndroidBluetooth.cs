@@ -86,11 +86,11 @@ namespace IxriDex
                     // A caller cancellation that arrives as the connect completes still aborts,
                     // and the finally block closes the socket.
                     token.ThrowIfCancellationRequested();
-                    var result2 = new AndroidBluetooth(phone, services, socket);
+                    var connection = new AndroidBluetooth(phone, services, socket);
                     // This is set only after the constructor returns, so a failure inside it still
                     // releases the socket, services and device.
                     connected = true;
-                    return result2;
+                    return connection;
                 }
                 catch (OperationCanceledException) when (!token.IsCancellationRequested)
                 {

@@ -407,7 +407,7 @@ namespace IxriDex
         /// </summary>
         private void ShowLink(string message)
         {
-            if (pair != null) ShowStatus(pair.WritePort + " → " + pair.ReadPort + " · 38400 baud"
+            if (pair != null) ShowStatus(pair.WritePort + " → " + pair.ReadPort + " · " + Baud + " baud"
                 + " · 8N1\r\nOpenCPN’de Seri / NMEA 0183 girişine " + pair.ReadPort + " ekleyin.\r\n" + message);
         }
 

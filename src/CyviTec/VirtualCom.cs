@@ -34,6 +34,12 @@ internal sealed class PortPair
 internal static class VirtualCom
 {
     /// <summary>
+    /// The port-pair helper, SerialLoom, under Program Files.
+    /// </summary>
+    internal static string SerialLoomPath =>
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "SerialLoom", "serialloom.exe");
+
+    /// <summary>
     /// A given pair that is present is used as it is. Otherwise SerialLoom is asked for the pair of
     /// that name ("pair NAME" prints its write end, then its read end) and both ends are awaited.
     /// </summary>
@@ -44,7 +50,7 @@ internal static class VirtualCom
             var given = new PortPair(writer, reader);
             if (given.Present()) return given;
         }
-        string loom = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "SerialLoom", "serialloom.exe");
+        string loom = SerialLoomPath;
         if (!File.Exists(loom))
             throw new IOException("Sanal COM çifti için SerialLoom’u kurun. Kurulum yardımına bakın.");
         string[] ends;

@@ -317,8 +317,7 @@ namespace IxriDex
                 // appear. The pair lookup below runs either way.
                 if (!saved.Present())
                 {
-                    string loom = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-                        "SerialLoom", "serialloom.exe");
+                    string loom = VirtualCom.SerialLoomPath;
                     if (File.Exists(loom) && System.Diagnostics.Process.GetProcessesByName("serialloom").Length == 0)
                     {
                         ShowStatus("Kayıtlı COM çifti açılıyor…");

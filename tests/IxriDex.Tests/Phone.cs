@@ -35,17 +35,16 @@ namespace IxriDex.Tests
         private readonly TcpListener listener;
         private readonly CancellationTokenSource stop = new CancellationTokenSource();
         internal int Port { get; }
-        internal Task<bool> Served { get; }
 
         internal Phone(int port, string text, bool repeat = false)
         {
             listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            Served = ServeAsync(Encoding.ASCII.GetBytes(text), repeat);
+            _ = ServeAsync(Encoding.ASCII.GetBytes(text), repeat);
         }
 
-        private async Task<bool> ServeAsync(byte[] bytes, bool repeat)
+        private async Task ServeAsync(byte[] bytes, bool repeat)
         {
             try
             {
@@ -55,9 +54,8 @@ namespace IxriDex.Tests
                         await client.GetStream().WriteAsync(bytes, 0, bytes.Length);
                         if (repeat) await Task.Delay(100, stop.Token);
                     } while (repeat);
-                return true;
             }
-            catch (Exception) when (stop.IsCancellationRequested) { return false; }
+            catch (Exception) when (stop.IsCancellationRequested) { }
         }
 
         public void Dispose()
